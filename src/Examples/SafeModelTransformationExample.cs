@@ -14,5 +14,8 @@ public static class SafeModelTransformationExample
     /// </summary>
     public static void ConfigureTransformation(IServiceCollection services)
     {
+        services.AddModelTransformation();
+        services.AddModelTransformer<GenericModelTransformationExample.ExampleProductModelTransformer>();
+        services.ConfigureApiOutputFormatterWithTransformation();
     }
 }

@@ -58,8 +58,8 @@ public static class TransformationServiceExtensions
             return new TorroZoApiOutputFormatter(logger, transformationService);
         });
 
-        // Use PostConfigure to ensure formatter is added after other configurations
-        services.PostConfigure<MvcOptions>(options =>
+        // Use PostConfigure to ensure the DI-built formatter replaces any added by other configurations
+        services.AddOptions<MvcOptions>().PostConfigure<TorroZoApiOutputFormatter>((options, formatter) =>
         {
             // Remove the base TorroZoApiOutputFormatter if it exists
             for (int i = options.OutputFormatters.Count - 1; i >= 0; i--)
@@ -71,6 +71,9 @@ public static class TransformationServiceExtensions
                     options.OutputFormatters.RemoveAt(i);
                 }
             }
+
+            // Put the formatter built with the transformation service first, so it takes precedence
+            options.OutputFormatters.Insert(0, formatter);
         });
 
         return services;
