@@ -49,13 +49,14 @@ public class ModelTransformationService : IModelTransformationService
     /// <inheritdoc />
     public object Transform(object model, TransformationContext context)
     {
-        if (!CanTransform(model, context))
-            return model;
-
         if (model is IEnumerable items and not string)
-            return items.Cast<object?>().Select(item => item == null ? null : Transform(item, context)).ToList();
+        {
+            return CanTransform(model, context)
+                ? items.Cast<object?>().Select(item => item == null ? null : Transform(item, context)).ToList()
+                : model;
+        }
 
-        return FindTransformer(model, context)!.Transform(model, context);
+        return FindTransformer(model, context)?.Transform(model, context) ?? model;
     }
 
     private IModelTransformer? FindTransformer(object model, TransformationContext context)
