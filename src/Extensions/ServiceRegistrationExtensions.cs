@@ -184,9 +184,10 @@ public static class ServiceRegistrationExtensions
                 .Any(i => i == typeof(IOEliteService) || 
                          (i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IOEliteService)));
             
-            // The first branch relies on the type having been registered by AddTorroZoServices;
-            // if a filter dropped it, GetRequiredService throws when the host starts.
-            if (implementsTorroZoInterface)
+            // The container's instance is shared only when the type is registered as a singleton; one
+            // that a filter dropped, or that is scoped or transient, is created like any other worker.
+            if (implementsTorroZoInterface &&
+                services.Any(d => d.ServiceType == serviceType && d.Lifetime == ServiceLifetime.Singleton))
             {
                 // Create a factory for this specific service type
                 services.AddSingleton<IHostedService>(provider =>

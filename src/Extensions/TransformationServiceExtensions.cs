@@ -24,12 +24,12 @@ public static class TransformationServiceExtensions
     {
         // This bare registration is followed by the factory below; when TTransformer is resolved
         // directly, the last registration wins, so the factory is the one used.
-        services.AddScoped<TTransformer>();
-        services.AddScoped<TTransformer>(provider =>
+        services.AddSingleton<TTransformer>();
+        services.AddSingleton<TTransformer>(provider =>
         {
             var transformationService = provider.GetRequiredService<IModelTransformationService>();
-            // Each scope resolves and registers a new transformer with the singleton service, so
-            // the number registered grows with the number of scopes that resolve it.
+            // A singleton, like the service that keeps it, so the transformer is created and
+            // registered once, however many scopes resolve it.
             var transformer = ActivatorUtilities.CreateInstance<TTransformer>(provider);
 
             // Register this transformer with the service

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
+using System.Reflection;
 using TorroZo.Common.ModelTransformation;
 
 namespace TorroZo.Common.AspNetCore.Transformation
@@ -32,13 +33,14 @@ namespace TorroZo.Common.AspNetCore.Transformation
                     routePath);
             }
             
-            // Get actual route template from endpoint
-            var routeTemplate = endpoint?.Metadata.GetMetadata<RouteAttribute>()?.Template 
+            // Get actual route template from the action; the endpoint's metadata also holds the
+            // controller's RouteAttribute, which is only the prefix of the action's route
+            var routeTemplate = actionDescriptor.MethodInfo.GetCustomAttributes<RouteAttribute>().LastOrDefault()?.Template 
                 ?? actionDescriptor.AttributeRouteInfo?.Template
                 ?? BuildRouteFromControllerAction(actionDescriptor);
             
             // The template comes from the first available source: a RouteAttribute on the
-            // endpoint, then the attribute route, then a template built from the controller and
+            // action, then the attribute route, then a template built from the controller and
             // action names.
             var context = TransformationContext.CreateForEndpoint(
                 httpContext.Request.Method,

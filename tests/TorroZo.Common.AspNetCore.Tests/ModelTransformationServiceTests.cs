@@ -1,4 +1,11 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.Routing;
+using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Common.AspNetCore.Extensions;
+using TorroZo.Common.AspNetCore.Transformation;
 using TorroZo.Common.ModelTransformation;
 using static TorroZo.Common.AspNetCore.Examples.GenericModelTransformationExample;
 
@@ -68,5 +75,47 @@ public class ModelTransformationServiceTests
         Assert.Equal("5f1b2c3d4e5f6a7b8c9d0e1f", items[0].GetProperty("id").GetString());
         Assert.Equal("Chair", items[1].GetProperty("name").GetString());
         Assert.False(items[0].TryGetProperty("description", out _));
+    }
+
+    [Fact]
+    public void TransformerIsRegisteredOnceWhateverTheScopes()
+    {
+        var services = new ServiceCollection().AddModelTransformation().AddModelTransformer<ExampleProductModelTransformer>();
+        using var provider = services.BuildServiceProvider(validateScopes: true);
+
+        object Resolve()
+        {
+            using var scope = provider.CreateScope();
+            return scope.ServiceProvider.GetRequiredService<ExampleProductModelTransformer>();
+        }
+
+        Assert.Same(Resolve(), Resolve());
+    }
+
+    [Route("products")]
+    private class ShopController
+    {
+        [HttpGet("{productId}")]
+        public void GetProduct(string productId) { }
+    }
+
+    [Fact]
+    public void ContextTakesTheActionsFullRouteUnderAControllerRoute()
+    {
+        var action = new ControllerActionDescriptor
+        {
+            ControllerName = "Shop",
+            ActionName = "GetProduct",
+            MethodInfo = typeof(ShopController).GetMethod(nameof(ShopController.GetProduct))!,
+            AttributeRouteInfo = new AttributeRouteInfo { Template = "products/{productId}" }
+        };
+        var httpContext = new DefaultHttpContext();
+        httpContext.Request.Method = "GET";
+        httpContext.SetEndpoint(new Endpoint(null,
+            new EndpointMetadataCollection(new RouteAttribute("products"), new HttpGetAttribute("{productId}"), action), null));
+
+        var context = AspNetCoreTransformationAdapter.CreateContextFromHttpContext(httpContext);
+
+        Assert.Equal("GET:products/{productId}", context.ContextIdentifier);
     }
 }

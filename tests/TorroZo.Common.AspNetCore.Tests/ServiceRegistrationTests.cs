@@ -28,11 +28,27 @@ namespace TorroZo.Common.AspNetCore.Tests
             Assert.Equal(ServiceLifetime.Transient, LifetimeOf<SampleRepository>(services));
             Assert.Null(LifetimeOf<DisabledService>(services));
 
-            using var provider = services.BuildServiceProvider();
+            // A scoped worker that is also a service is not resolved from the root provider.
+            using var provider = services.BuildServiceProvider(validateScopes: true);
             var hosted = provider.GetServices<IHostedService>().ToList();
             Assert.Single(hosted.OfType<SampleWorker>());
-            // A worker that is also a service is the container's own instance.
-            Assert.Same(provider.GetRequiredService<EliteWorker>(), hosted.OfType<EliteWorker>().Single());
+            Assert.Single(hosted.OfType<EliteWorker>());
+        }
+
+        [Fact]
+        public void HostedServiceSharesOnlyASingletonRegistration()
+        {
+            var services = new ServiceCollection();
+            services.AddTorroZo();
+            using var provider = services.BuildServiceProvider();
+            // A worker that is also a singleton service is the container's own instance.
+            Assert.Same(provider.GetRequiredService<EliteWorker>(),
+                provider.GetServices<IHostedService>().OfType<EliteWorker>().Single());
+
+            var excluded = new ServiceCollection();
+            excluded.AddTorroZo(options => options.ExcludeServiceTypes.Add(typeof(EliteWorker)));
+            using var excludedProvider = excluded.BuildServiceProvider();
+            Assert.Single(excludedProvider.GetServices<IHostedService>().OfType<EliteWorker>());
         }
 
         [Fact]
