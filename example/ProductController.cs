@@ -30,6 +30,10 @@ public class ProductController : ControllerBase
     [HttpPost, Route("/products")]
     public Product CreateProduct(Product product)
     {
+        // UseTorroZoApi leaves invalid model state, such as a body that is not JSON, to the action.
+        if (!ModelState.IsValid)
+            throw new ValidationException(new[] { new ValidationFailure(nameof(product), "The body is not a valid product") });
+
         if (string.IsNullOrEmpty(product.Name))
             throw new ValidationException(new[] { new ValidationFailure(nameof(Product.Name), "Name is required") });
 

@@ -53,8 +53,17 @@ public class TorroZoApiInputFormatter:IInputFormatter
             Converters = { new DbObjectIdJsonConverter(), new NullableDbObjectIdJsonConverter() }
         };
         // Null JSON values are ignored and unknown members are skipped, so extra fields never fail
-        // binding.
-        var model = JsonConvert.DeserializeObject(body, context.ModelType, settings);
+        // binding; a body that is not JSON or does not fit the model type fails it.
+        object? model;
+        try
+        {
+            model = JsonConvert.DeserializeObject(body, context.ModelType, settings);
+        }
+        catch (JsonException ex)
+        {
+            context.ModelState.TryAddModelError(context.ModelName, ex, context.Metadata);
+            return await InputFormatterResult.FailureAsync();
+        }
         return await InputFormatterResult.SuccessAsync(model);
     }
 }

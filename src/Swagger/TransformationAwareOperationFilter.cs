@@ -295,6 +295,16 @@ namespace TorroZo.Common.AspNetCore.Swagger
         /// </summary>
         private OpenApiSchema CreateSchemaFromObject(object transformedObject, Type originalType, TransformationContext context)
         {
+            // A transformed collection is an array of its first element's transformed shape.
+            if (transformedObject is System.Collections.IList { Count: > 0 } list && list[0] is { } element)
+            {
+                return new OpenApiSchema
+                {
+                    Type = "array",
+                    Items = CreateSchemaFromObject(element, GetCollectionElementType(originalType) ?? originalType, context)
+                };
+            }
+            
             var properties = new Dictionary<string, OpenApiSchema>();
             
             if (transformedObject != null)
@@ -345,8 +355,10 @@ namespace TorroZo.Common.AspNetCore.Swagger
             if (property.Name == "Data" || property.Name == "data")
             {
                 // A property named Data is described by the pre-transformation type's properties,
-                // not by the probe's runtime value.
-                return GenerateSchemaForType(originalType);
+                // not by the probe's runtime value; a collection type gives an array of its elements.
+                return IsCollectionType(originalType) && GetCollectionElementType(originalType) is { } elementType
+                    ? new OpenApiSchema { Type = "array", Items = GenerateSchemaForType(elementType) }
+                    : GenerateSchemaForType(originalType);
             }
             
             return CreatePropertySchema(propertyType, property.Name);

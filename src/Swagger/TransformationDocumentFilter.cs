@@ -16,7 +16,9 @@ namespace TorroZo.Common.AspNetCore.Swagger
         /// <param name="context">The document filter context.</param>
         public void Apply(OpenApiDocument swaggerDoc, DocumentFilterContext context)
         {
-            // Add general documentation about transformations
+            // Add general documentation about transformations, to a copy of the Info that the
+            // options share between generations, so the section is not appended again each time
+            swaggerDoc.Info = new OpenApiInfo(swaggerDoc.Info);
             swaggerDoc.Info.Description += "\n\n## Response Transformations\n\n" +
                 "This API uses dynamic response transformations based on the endpoint context.\n" +
                 "The actual response structure may differ from the documented types based on:\n\n" +

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using TorroZo.Common.ModelTransformation;
 
 namespace TorroZo.Common.AspNetCore.Tests;
 
@@ -62,6 +64,10 @@ public class ExampleAppTests : IClassFixture<WebApplicationFactory<Program>>
         Assert.Equal(HttpStatusCode.BadRequest, invalid);
         Assert.Equal("VALIDATION_ERROR", error.GetProperty("errorCode").GetString());
         Assert.Equal("Name", error.GetProperty("details")[0].GetProperty("propertyName").GetString());
+
+        // A body that is not JSON, or does not fit the model, fails binding instead of the server.
+        Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(HttpMethod.Post, "/products", "{not json")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(HttpMethod.Post, "/products", "{\"basePrice\":\"abc\"}")).Status);
     }
 
     [Fact]
@@ -89,16 +95,47 @@ public class ExampleAppTests : IClassFixture<WebApplicationFactory<Program>>
         Assert.Contains(raw.EnumerateArray(), p => p.GetProperty("id").GetString() == LampId);
     }
 
+    private static JsonElement ResponseSchema(JsonElement document, string path) =>
+        document.GetProperty("paths").GetProperty(path).GetProperty("get")
+            .GetProperty("responses").GetProperty("200").GetProperty("content")
+            .GetProperty("application/json").GetProperty("schema");
+
+    private static IEnumerable<string> PropertyNames(JsonElement schema) =>
+        schema.GetProperty("properties").EnumerateObject().Select(p => p.Name).Order();
+
     [Fact]
     public async Task SwaggerDocumentsTheTransformedResponse()
     {
+        await SendAsync(HttpMethod.Get, "/swagger/v1/swagger.json");
         var (_, document) = await SendAsync(HttpMethod.Get, "/swagger/v1/swagger.json");
 
-        Assert.Contains("## Response Transformations", document.GetProperty("info").GetProperty("description").GetString());
-        var schema = document.GetProperty("paths").GetProperty("/products/{productId}").GetProperty("get")
-            .GetProperty("responses").GetProperty("200").GetProperty("content")
-            .GetProperty("application/json").GetProperty("schema");
+        // The section is added once, however often the document is generated.
+        var description = document.GetProperty("info").GetProperty("description").GetString()!;
+        Assert.Single(description.Split("## Response Transformations").Skip(1));
         Assert.Equal(new[] { "basePrice", "description", "id", "isActive", "name", "specifications" },
-            schema.GetProperty("properties").EnumerateObject().Select(p => p.Name).Order());
+            PropertyNames(ResponseSchema(document, "/products/{productId}")));
+        var list = ResponseSchema(document, "/products");
+        Assert.Equal("array", list.GetProperty("type").GetString());
+        Assert.Equal(new[] { "basePrice", "id", "isActive", "name" }, PropertyNames(list.GetProperty("items")));
+    }
+
+    private class PagingService : IModelTransformationService
+    {
+        public void RegisterTransformer(IModelTransformer transformer) { }
+        public bool CanTransform(object model, TransformationContext context) => true;
+        public object Transform(object model, TransformationContext context) => new { Data = model, Total = 1 };
+    }
+
+    [Fact]
+    public async Task SwaggerDocumentsAWrappedCollectionAsAnArray()
+    {
+        using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(host =>
+            host.ConfigureServices(services => services.AddSingleton<IModelTransformationService, PagingService>()));
+
+        var document = JsonDocument.Parse(await factory.CreateClient().GetStringAsync("/swagger/v1/swagger.json")).RootElement;
+
+        var data = ResponseSchema(document, "/products").GetProperty("properties").GetProperty("data");
+        Assert.Equal("array", data.GetProperty("type").GetString());
+        Assert.Contains("basePrice", PropertyNames(data.GetProperty("items")));
     }
 }
