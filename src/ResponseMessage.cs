@@ -204,7 +204,8 @@ namespace TorroZo.Common.AspNetCore
         /// <returns>A successful typed response message.</returns>
         public new static ResponseMessage<T> CreateSuccess(T data, string? message = null)
         {
-            return new ResponseMessage<T>
+            // The constructor sets the base Data as well, so base-typed readers see the payload.
+            return new ResponseMessage<T>(data)
             {
                 Success = true,
                 Data = data,

@@ -119,7 +119,10 @@ namespace TorroZo.Common.AspNetCore.Formatters
                 // partial output, giving a body that is not valid JSON.
                 _logger?.LogError(ex, "Error in TorroZoApiOutputFormatter while writing response");
                 
-                // Fallback: write an error response if formatting fails
+                // Fallback: write an error response if formatting fails, as a server error while
+                // the status can still be set
+                if (!response.HasStarted)
+                    response.StatusCode = StatusCodes.Status500InternalServerError;
                 var fallbackResponse = new ResponseMessage
                 {
                     Success = false,

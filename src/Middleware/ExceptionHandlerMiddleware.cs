@@ -30,30 +30,30 @@ namespace TorroZo.Common.AspNetCore.Middleware
             try
             {
                 // The handlers set StatusCode and ContentType, which ASP.NET Core allows only
-                // before the response has started.
+                // before the response has started; after that the exception is left to the server.
                 await _next(context);
             }
-            catch (ValidationException validationEx)
+            catch (ValidationException validationEx) when (!context.Response.HasStarted)
             {
                 _logger.LogWarning(validationEx, "Validation error occurred");
                 await HandleValidationExceptionAsync(context, validationEx);
             }
-            catch (UnauthorizedAccessException unauthorizedEx)
+            catch (UnauthorizedAccessException unauthorizedEx) when (!context.Response.HasStarted)
             {
                 _logger.LogWarning(unauthorizedEx, "Unauthorized access attempt");
                 await HandleUnauthorizedExceptionAsync(context, unauthorizedEx);
             }
-            catch (KeyNotFoundException notFoundEx)
+            catch (KeyNotFoundException notFoundEx) when (!context.Response.HasStarted)
             {
                 _logger.LogWarning(notFoundEx, "Resource not found");
                 await HandleNotFoundExceptionAsync(context, notFoundEx);
             }
-            catch (ArgumentException argEx)
+            catch (ArgumentException argEx) when (!context.Response.HasStarted)
             {
                 _logger.LogWarning(argEx, "Invalid argument provided");
                 await HandleBadRequestExceptionAsync(context, argEx);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!context.Response.HasStarted)
             {
                 _logger.LogError(ex, "Unhandled exception occurred");
                 await HandleGenericExceptionAsync(context, ex);

@@ -60,4 +60,12 @@ public class OutputFormatterTests
         Assert.Equal(200, status);
         Assert.False(body.GetProperty("success").GetBoolean());
     }
+
+    [Fact]
+    public void TypedSuccessCarriesItsDataToBaseTypedReaders()
+    {
+        ResponseMessage reply = ResponseMessage<int>.CreateSuccess(7);
+
+        Assert.Equal(7, reply.Data);
+    }
 }
