@@ -184,7 +184,7 @@ namespace TorroZo.Common.AspNetCore.Formatters
                 var exception = objectToWrite as TorroZoException;
                 _logger?.LogWarning(exception, "TorroZoException caught: {Message}", exception?.Message);
                 
-                context.HttpContext.Response.StatusCode = exception?.StatusCode ?? 400; // BadRequest
+                context.HttpContext.Response.StatusCode = exception?.StatusCode ?? StatusCodes.Status400BadRequest;
                 
                 return new ResponseMessage
                 {
@@ -234,7 +234,7 @@ namespace TorroZo.Common.AspNetCore.Formatters
             }
  
             // Only return 404 for truly null objects - this maintains backwards compatibility
-            context.HttpContext.Response.StatusCode = 404;
+            context.HttpContext.Response.StatusCode = StatusCodes.Status404NotFound;
             // Only a null of a type not handled above reaches here, so a null complex result
             // becomes 404 NOT_FOUND.
             return new ResponseMessage
