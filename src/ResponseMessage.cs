@@ -202,13 +202,11 @@ namespace TorroZo.Common.AspNetCore
         /// <param name="data">The response data.</param>
         /// <param name="message">Optional success message.</param>
         /// <returns>A successful typed response message.</returns>
-        public new static ResponseMessage<T> CreateSuccess(T data, string? message = null)
+        public static ResponseMessage<T> CreateSuccess(T data, string? message = null)
         {
             // The constructor sets the base Data as well, so base-typed readers see the payload.
             return new ResponseMessage<T>(data)
             {
-                Success = true,
-                Data = data,
                 Message = message,
                 Timestamp = DateTime.UtcNow
             };

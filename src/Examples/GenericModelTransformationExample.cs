@@ -70,7 +70,7 @@ public static class GenericModelTransformationExample
         {
             // The keys are "METHOD:route template" strings and must match ContextIdentifier
             // exactly, or the minimal default shape is used.
-            object response = context.ContextIdentifier switch
+            return context.ContextIdentifier switch
             {
                 "GET:/products/{productId}" => new
                 {
@@ -104,8 +104,6 @@ public static class GenericModelTransformationExample
                     name = entity.Name
                 }
             };
-
-            return response;
         }
         
         public override bool CanHandle(TransformationContext context)

@@ -255,10 +255,10 @@ public static class ServiceRegistrationExtensions
                 }
             })
             .Where(t => t != null && 
-                       t!.IsClass && 
+                       t.IsClass && 
                        !t.IsAbstract && 
                        backgroundServiceType.IsAssignableFrom(t) &&
-                       ShouldIncludeTypeByFilters(t, options)!);
+                       ShouldIncludeTypeByFilters(t, options));
     }
     
     /// <summary>

@@ -37,9 +37,7 @@ public class TorroZoApiInputFormatter:IInputFormatter
             );
         }
 
-        var encoding = System.Text.Encoding.UTF8;
-        // The body is read with the reader's own encoding detection; the encoding variable above
-        // is not passed in.
+        // The body is read with the reader's own encoding detection.
         using var reader = new StreamReader(request.Body);
         var body = await reader.ReadToEndAsync();
 
